@@ -1,0 +1,17 @@
+using System.Diagnostics;
+using System.Threading.Tasks;
+
+namespace Oblera.Logging;
+
+public class EventLogLogger : Logger
+{
+    protected override async Task LogAsync(LogLevel level, string message, dynamic data = null)
+    {
+        using (EventLog eventLog = new EventLog("Application"))
+        {
+            eventLog.Source = "Application";
+            // Only the level is written; the message and data are not included.
+            eventLog.WriteEntry($"({level})", EventLogEntryType.Information);
+        }
+    }
+}

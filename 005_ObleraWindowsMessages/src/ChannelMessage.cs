@@ -1,0 +1,4 @@
+namespace Oblera.Windows.Messages;
+
+public record ChannelMessage(string? ChannelName, object? Payload, MessageMetadata? Metadata) {
+}

@@ -1,0 +1,3 @@
+namespace Oblera.Windows.Messages;
+
+public record EventData(object? data) { }

@@ -1,0 +1,3 @@
+namespace Oblera.Windows.Messages;
+
+public record EventDetails(string Name, object? Argument) { }

@@ -1,0 +1,4 @@
+namespace Oblera.Windows.Messages;
+
+public record ReflectionInvoke(string MethodName, object?[] Arguments) {
+}

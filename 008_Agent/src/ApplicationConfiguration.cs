@@ -1,0 +1,12 @@
+internal static class ApplicationConfiguration
+{
+    /// <summary>
+    /// Must run before any form is created.
+    /// </summary>
+    public static void Initialize()
+    {
+        System.Windows.Forms.Application.EnableVisualStyles();
+        System.Windows.Forms.Application.SetCompatibleTextRenderingDefault(false);
+        System.Windows.Forms.Application.SetHighDpiMode(System.Windows.Forms.HighDpiMode.SystemAware);
+    }
+}
