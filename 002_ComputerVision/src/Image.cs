@@ -60,14 +60,14 @@ public static class Image {
 
         #endregion
 
-        // CaptureBlt also captures layered windows. The source coordinates are in screen space.
+        // The source coordinates are in screen space.
         graphics.CopyFromScreen(
             left,
             top,
             0,
             0,
             size,
-            CopyPixelOperation.CaptureBlt
+            CopyPixelOperation.SourceCopy
         );
 
         return originalBmp;

@@ -42,7 +42,7 @@ namespace NextGenOperations
             var svcitemIdForAlRules = (string)parms[7];
             var servItemNotFound = (bool)parms[8];
 
-            // When the flag is set, the caller's code fills both code fields, the description goes
+            // When the flag is set, the caller's code fills the code fields, the description goes
             // to ModifierId2, and CPT4CodeRequired is "N".
             if (servItemNotFound)
             {
@@ -56,6 +56,9 @@ namespace NextGenOperations
                     ModifierId2 = description,
                     ServiceItemCPT4Code = code,
                     CodingIdentifier = code,
+                    CptCode = code,
+                    Price = "",
+                    DefSuppressBillingInd = false,
                     CPT4CodeRequired = "N"
                 };
             }
@@ -63,14 +66,17 @@ namespace NextGenOperations
             return new
             {
                 ServiceItemLibId = svcItemLib,
-                ServiceItemId = (svcitemIdForAlRules == "99" ? ((string)serviceItemDetails.NonFacilityPrice.ToString()) : ((string)serviceItemDetails.Price.ToString())),
-                ServiceItemDescription = (string)serviceItemDetails.PlaceOfService,
-                PlaceOfService = (string)serviceItemDetails.ModifierId1,
-                RevenueCode = (string)serviceItemDetails.ModifierId2,
-                ModifierId1 = (string)serviceItemDetails.RevenueCode,
-                ModifierId2 = (string)serviceItemDetails.ServiceItemDescription,
-                ServiceItemCPT4Code = (string)serviceItemDetails.ServiceItemId.TrimEnd(),
+                ServiceItemId = (string)serviceItemDetails.ServiceItemId.TrimEnd(),
+                ServiceItemDescription = (string)serviceItemDetails.ServiceItemDescription,
+                PlaceOfService = (string)serviceItemDetails.PlaceOfService,
+                RevenueCode = (string)serviceItemDetails.RevenueCode,
+                ModifierId1 = (string)serviceItemDetails.ModifierId1,
+                ModifierId2 = (string)serviceItemDetails.ModifierId2,
+                ServiceItemCPT4Code = (string)serviceItemDetails.CPT4Code.TrimEnd(),
                 CodingIdentifier = (string)serviceItemDetails.CPT4Code.TrimEnd(),
+                CptCode = (string)serviceItemDetails.CPT4Code.TrimEnd(),
+                Price = (svcitemIdForAlRules == "99" ? ((string)serviceItemDetails.NonFacilityPrice.ToString()) : ((string)serviceItemDetails.Price.ToString())),
+                DefSuppressBillingInd = (bool)serviceItemDetails.DefSuppressBillingInd,
                 CPT4CodeRequired = (serviceItemDetails.DefSuppressBillingInd ? "Y" : "N")
             };
         }

@@ -4,10 +4,6 @@ namespace NextGenOperations
     using System.Collections.Generic;
     using System.Data.Common;
     using System.Linq;
-    using EncountersAndEandM_API.Model;
-    using ExternalDataExchange;
-    using NextGen.Sockets.Common.SmartParamsFramework;
-    using NextGenApiClient;
     internal static partial class NextGenApi
     {
         /// <summary>
@@ -23,7 +19,7 @@ namespace NextGenOperations
                 using (var r = NewSmartDataReader(db, "SELECT service_item_desc, cpt4_code_id FROM [dbo].[patient_procedure] WHERE enc_id = encounter_id_ AND delete_ind <> 'Y'", new object[]
                 {
                     Util.New( _SmartParam, new object[] { "encounter_id_", encounterId } )
-                })) return r.Select(new Func<dynamic, dynamic>(f => new { cpt_code_description = (string)f[0].ToString(), cpt_code = (string)f[1].ToString() })).ToList<dynamic>();
+                })) return ((IEnumerable<dynamic>)r).Select(new Func<dynamic, dynamic>(f => new { cpt_code_description = (string)f[0].ToString(), cpt_code = (string)f[1].ToString() })).ToList<dynamic>();
         }
     }
 }

@@ -112,7 +112,7 @@ namespace NextGenOperations
             return type.GetMethod(name, FLAGS) ?? throw new MissingMethodException($"{type.FullName}.{name}");
         }
 
-        public static MethodInfo CheckedGetMethod(this Type type, string name, Type[] types)
+        public static MethodInfo CheckedGetMethod(this Type type, string name, params Type[] types)
         {
             return type.GetMethod(name, FLAGS, null, types, null) ?? throw new MissingMethodException($"{type.FullName}.{name}");
         }
@@ -160,7 +160,7 @@ namespace NextGenOperations
             return module.GetFields(BindingFlags.DeclaredOnly | BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic);
         }
 
-        public static MethodInfo CheckedGetMethod(this Module module, string name, Type[] types)
+        public static MethodInfo CheckedGetMethod(this Module module, string name, params Type[] types)
         {
             return module.GetMethod(name, FLAGS, null, CallingConventions.Any, types, null) ?? throw new MissingMethodException($"{module.Name}: {name}");
         }

@@ -96,7 +96,6 @@ public readonly struct VoidResult<E>
 }
 
 public readonly struct Result<T, E>
-    where E : System.Exception
 {
     // Exactly one of the following is None.
     private readonly Option<T> result;
@@ -188,7 +187,7 @@ public readonly struct Result<T, E>
     /// <summary>
     /// A value-type result is boxed into object. An error is carried over with the same E.
     /// </summary>
-    public static explicit operator Result<object, E>(Result<T, E> result)
+    public static implicit operator Result<object, E>(Result<T, E> result)
     {
         return result.isOk()
             ? Result<object, E>.Ok(result.unwrap())

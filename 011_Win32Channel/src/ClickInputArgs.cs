@@ -15,8 +15,8 @@ public class ClickInputArgs
     public bool FastMove = false;
 
     /// <summary>
-    /// Parameters share names with fields, so assignments need "this.". Parameters x and y are not
-    /// assigned to anything.
+    /// Parameters share names with fields, so assignments need "this.". Parameters x and y give
+    /// Coords when coords is omitted.
     /// </summary>
     public ClickInputArgs(int x = 0, int y = 0, string Button = "left", Point? coords = default, bool Double = false, bool ButtonDown = true, bool ButtonUp = true, int WheelDist = 0, string Pressed = "", bool KeyDown = true, bool KeyUp = true, bool FastMove = false, bool Absolute = false)
     {
@@ -29,9 +29,7 @@ public class ClickInputArgs
         this.KeyDown = KeyDown;
         this.KeyUp = KeyUp;
         this.FastMove = FastMove;
-        // Coords comes only from coords. When that is omitted it is null, replacing the (0,0)
-        // initializer.
-        this.Coords = coords;
+        this.Coords = coords ?? new Point(x, y);
         this.Absolute = Absolute;
     }
 }

@@ -84,10 +84,8 @@ namespace Oblera.Win32Channel.GetHandlesAttributesHelper
             {
                 results.Errors.Add(new WindowError(optionsR.err().Message, optionsR.err().StackTrace, "ValidateOptions"));
                 results.StatusCode = 400;
-                // Milliseconds holds only the sub-second part of the elapsed time, so 2.4 s is
-                // stored as 400.
                 var time = DateTime.Now.Subtract(startTime);
-                results.TotalTimeInMiliSeconds = time.Milliseconds;
+                results.TotalTimeInMiliSeconds = (int)time.TotalMilliseconds;
                 return Result<GetHandlesAttributesHelper, Exception>.Err(new Exception("Options validation failed"));
             }
             Result<bool, Exception> attrR = GetHandlesAttributesHelper.ValidateAttributes(helper.attributes);
@@ -96,7 +94,7 @@ namespace Oblera.Win32Channel.GetHandlesAttributesHelper
                 results.Errors.Add(new WindowError(attrR.err().Message, attrR.err().StackTrace, "ValidateAttributes"));
                 results.StatusCode = 400;
                 var time = DateTime.Now.Subtract(startTime);
-                results.TotalTimeInMiliSeconds = time.Milliseconds;
+                results.TotalTimeInMiliSeconds = (int)time.TotalMilliseconds;
                 return Result<GetHandlesAttributesHelper, Exception>.Err(new Exception("Attributes validation failed"));
             }
             if (helper.parentHandle != 0)
@@ -108,14 +106,14 @@ namespace Oblera.Win32Channel.GetHandlesAttributesHelper
                     results.Errors.Add(new WindowError(validator.err().Message, validator.err().StackTrace, "ValidateParentHandle"));
                     results.StatusCode = 404;
                     var time = DateTime.Now.Subtract(startTime);
-                    results.TotalTimeInMiliSeconds = time.Milliseconds;
+                    results.TotalTimeInMiliSeconds = (int)time.TotalMilliseconds;
                     return Result<GetHandlesAttributesHelper, Exception>.Err(new Exception("ParentHandle validation failed"));
                 }
                 if (!validator.unwrap())
                 {
                     results.StatusCode = 404;
                     var time = DateTime.Now.Subtract(startTime);
-                    results.TotalTimeInMiliSeconds = time.Milliseconds;
+                    results.TotalTimeInMiliSeconds = (int)time.TotalMilliseconds;
                     return Result<GetHandlesAttributesHelper, Exception>.Err(new Exception("ParentHandle is invalid"));
                 }
             }

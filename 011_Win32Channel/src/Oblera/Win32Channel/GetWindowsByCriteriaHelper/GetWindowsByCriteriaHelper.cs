@@ -465,13 +465,13 @@ namespace Oblera.Win32Channel.GetWindowsByCriteriaHelper
             }
             if (!isUnicode.Equals(""))
             {
-                Result<string, Exception> r = Service.GetContextHelpId(wnd);
+                Result<bool, Exception> r = Service.IsUnicode(wnd);
                 if (r.isErr())
                 {
                     return Result<bool, Exception>.Err(r.err());
                 }
-                var wndIsUnicode = r.unwrap();
-                if (!isUnicode.Equals(wndIsUnicode))
+                var wndIsUnicode = r.unwrap().ToString();
+                if (!isUnicode.Equals(wndIsUnicode, StringComparison.OrdinalIgnoreCase))
                 {
                     return Result<bool, Exception>.Ok(false);
                 }
@@ -509,9 +509,7 @@ namespace Oblera.Win32Channel.GetWindowsByCriteriaHelper
                 results.Errors.Add(new WindowError(optionsR.err().Message, optionsR.err().StackTrace, "ValidateOptions"));
                 results.StatusCode = 400;
                 var time = DateTime.Now.Subtract(startTime);
-                // TimeSpan.Milliseconds is only the millisecond part, 0 to 999; an elapsed 1.25 s
-                // is stored as 250.
-                results.TotalTimeInMiliSeconds = time.Milliseconds;
+                results.TotalTimeInMiliSeconds = (int)time.TotalMilliseconds;
                 return Result<GetWindowsByCriteriaHelper, Exception>.Err(new Exception("Options validation failed"));
             }
             Result<bool, Exception> attrR = GetWindowsByCriteriaHelper.ValidateAttributes(helper.attributes);
@@ -520,7 +518,7 @@ namespace Oblera.Win32Channel.GetWindowsByCriteriaHelper
                 results.Errors.Add(new WindowError(attrR.err().Message, attrR.err().StackTrace, "ValidateAttributes"));
                 results.StatusCode = 400;
                 var time = DateTime.Now.Subtract(startTime);
-                results.TotalTimeInMiliSeconds = time.Milliseconds;
+                results.TotalTimeInMiliSeconds = (int)time.TotalMilliseconds;
                 return Result<GetWindowsByCriteriaHelper, Exception>.Err(new Exception("Attributes validation failed"));
             }
             // A nonzero parentHandle takes precedence and the pid is not validated in that case.
@@ -533,7 +531,7 @@ namespace Oblera.Win32Channel.GetWindowsByCriteriaHelper
                     results.Errors.Add(new WindowError(validator.err().Message, validator.err().StackTrace, "ValidateParentHandle"));
                     results.StatusCode = 404;
                     var time = DateTime.Now.Subtract(startTime);
-                    results.TotalTimeInMiliSeconds = time.Milliseconds;
+                    results.TotalTimeInMiliSeconds = (int)time.TotalMilliseconds;
                     return Result<GetWindowsByCriteriaHelper, Exception>.Err(new Exception("ParentHandle validation failed"));
                 }
                 // The handle check can succeed but report the handle as invalid; this path sets
@@ -542,7 +540,7 @@ namespace Oblera.Win32Channel.GetWindowsByCriteriaHelper
                 {
                     results.StatusCode = 404;
                     var time = DateTime.Now.Subtract(startTime);
-                    results.TotalTimeInMiliSeconds = time.Milliseconds;
+                    results.TotalTimeInMiliSeconds = (int)time.TotalMilliseconds;
                     return Result<GetWindowsByCriteriaHelper, Exception>.Err(new Exception("ParentHandle is invalid"));
                 }
             }
@@ -555,8 +553,16 @@ namespace Oblera.Win32Channel.GetWindowsByCriteriaHelper
                     results.Errors.Add(new WindowError(validator.err().Message, validator.err().StackTrace, "ValidateProcessId"));
                     results.StatusCode = 404;
                     var time = DateTime.Now.Subtract(startTime);
-                    results.TotalTimeInMiliSeconds = time.Milliseconds;
+                    results.TotalTimeInMiliSeconds = (int)time.TotalMilliseconds;
                     return Result<GetWindowsByCriteriaHelper, Exception>.Err(new Exception("ProcessId validation failed"));
+                }
+                if (!validator.unwrap())
+                {
+                    results.Errors.Add(new WindowError("Process isn't running: " + helper.pid, "", "ValidateProcessId"));
+                    results.StatusCode = 404;
+                    var time = DateTime.Now.Subtract(startTime);
+                    results.TotalTimeInMiliSeconds = (int)time.TotalMilliseconds;
+                    return Result<GetWindowsByCriteriaHelper, Exception>.Err(new Exception("ProcessId is invalid"));
                 }
 
             }

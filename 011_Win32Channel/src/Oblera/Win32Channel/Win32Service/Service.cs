@@ -137,7 +137,7 @@ namespace Oblera.Win32Channel.Win32Service
         /// </summary>
         static void TextsAddEdit(IntPtr Handle, ref List<string> Texts)
         {
-            Result<int, Exception> LineCountPtr = LineCount(Handle);
+            Result<int, Exception> LineCountPtr = Service.LineCount(Handle);
             if(LineCountPtr.isErr())
             {
                 throw LineCountPtr.err();
