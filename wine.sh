@@ -11,7 +11,9 @@ command -v xauth >/dev/null || need+=(xauth)
 if [ ${#need[@]} -gt 0 ]; then
     apt-get update -qq && DEBIAN_FRONTEND=noninteractive apt-get install -y -qq --no-install-recommends "${need[@]}" >/dev/null
 fi
-export WINEPREFIX="${WINEPREFIX:-$root/.wine}" WINEDEBUG=-all WINEDLLOVERRIDES="winedbg.exe=d"
+# .NET's double-mapped executable memory (W^X) corrupts the runtime under this Wine when dynamic
+# methods are freed.
+export WINEPREFIX="${WINEPREFIX:-$root/.wine}" WINEDEBUG=-all WINEDLLOVERRIDES="winedbg.exe=d" DOTNET_EnableWriteXorExecute=0
 if [ ! -e "$WINEPREFIX/drive_c/windows/Fonts/consola.ttf" ]; then
     wineboot -i >/dev/null 2>&1 || true
     for font in Arial 'Microsoft Sans Serif' 'Segoe UI' Tahoma; do

@@ -42,6 +42,8 @@ public class MessagesTests
         Assert.Equal((int)MessageType.Error, (int)thrown["type"]!);
         Assert.Contains("failed on purpose", (string)thrown["payload"]!);
         stop.Cancel();
+        client.Dispose();
+        Assert.Same(running, await Task.WhenAny(running, Task.Delay(5000)));
     }
 
     [Fact]
