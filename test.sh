@@ -1,15 +1,25 @@
 #!/usr/bin/env bash
-# Builds the solution, publishes the agent and the tests for Windows, and runs the tests under Wine.
+# Builds the solution, publishes the agent and the tests for Windows, and runs the tests under Wine,
+# one test class a process: under Wine, windows, pipes and native code of one class can disturb
+# the next.
 set -euo pipefail
 cd "$(dirname "$0")"
 dotnet build Oblera.sln -v q -nologo
 ./publish.sh 008_Agent out/agent
 ./publish.sh tests out/tests
-set +e
-timeout 1800 ./wine.sh out/tests/Oblera.Tests.exe "$@" | tee out/tests.log
-status=${PIPESTATUS[0]}
-set -e
-summary=$(grep -oE 'Total: [0-9]+, Errors: [0-9]+, Failed: [0-9]+' out/tests.log | tail -1)
-total=$(echo "$summary" | sed -E 's/Total: ([0-9]+).*/\1/'); errors=$(echo "$summary" | sed -E 's/.*Errors: ([0-9]+).*/\1/'); failed=$(echo "$summary" | sed -E 's/.*Failed: ([0-9]+)/\1/')
-if [ -n "$summary" ]; then echo "$((total - failed - errors)) passed, $((failed + errors)) failed"; fi
+passed=0; failed=0; status=0
+for class in $(./wine.sh out/tests/Oblera.Tests.exe -list classes 2>/dev/null | tr -d '\r' | grep '^Oblera\.Tests\.'); do
+    set +e
+    timeout 600 ./wine.sh out/tests/Oblera.Tests.exe -class "$class" "$@" 2>&1 | tr -d '\000' | tee out/tests.log
+    code=${PIPESTATUS[0]}
+    set -e
+    summary=$(grep -oE 'Total: [0-9]+, Errors: [0-9]+, Failed: [0-9]+' out/tests.log | tail -1 || true)
+    if [ -z "$summary" ]; then
+        echo "$class: no test summary (exit $code)"; failed=$((failed + 1)); status=1; continue
+    fi
+    read -r total errors fails <<<"$(echo "$summary" | sed -E 's/Total: ([0-9]+), Errors: ([0-9]+), Failed: ([0-9]+)/\1 \2 \3/')"
+    passed=$((passed + total - errors - fails)); failed=$((failed + errors + fails))
+    [ "$code" -eq 0 ] || status=1
+done
+echo "$passed passed, $failed failed"
 exit "$status"

@@ -56,7 +56,12 @@ public class ComputerVisionTests : IClassFixture<CvFixture>
 {
     private readonly CvFixture fixture;
 
-    public ComputerVisionTests(CvFixture fixture) => this.fixture = fixture;
+    public ComputerVisionTests(CvFixture fixture)
+    {
+        this.fixture = fixture;
+        // No proxy discovery: under Wine it can outlast the wait for the upload.
+        HttpClient.DefaultProxy = new WebProxy();
+    }
 
     /// <summary>
     /// A local HTTP endpoint that answers one request and gives its method and body.

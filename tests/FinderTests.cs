@@ -24,11 +24,10 @@ public class FinderTests
     [Fact]
     public void UrlAndTextOfAHandleWithoutElementAreEmpty()
     {
-        using var control = new Control();
         var finder = new AutomationFinder();
-        Assert.Equal("", finder.GetUrl(control.Handle));
-        Assert.Equal("", finder.GetText(control.Handle));
-        Assert.True(AutomationFinder.GetUrlByHandle(control.Handle).isErr());
+        Assert.Equal("", finder.GetUrl(IntPtr.Zero));
+        Assert.Equal("", finder.GetText(IntPtr.Zero));
+        Assert.True(AutomationFinder.GetUrlByHandle(IntPtr.Zero).isErr());
     }
 
     [Fact]

@@ -15,10 +15,15 @@ public sealed class TestForm : IDisposable
         {
             Form = new Form { Text = "Oblera test form", StartPosition = FormStartPosition.Manual, Location = new Point(20, 20), Size = new Size(width, height) };
             build(Form);
-            Form.Shown += (_, _) => shown.Set();
+            Form.Shown += (_, _) =>
+            {
+                Form.Activate();
+                shown.Set();
+            };
             Application.Run(Form);
         });
         thread.SetApartmentState(ApartmentState.STA);
+        thread.IsBackground = true;
         thread.Start();
         Assert.True(shown.Wait(TimeSpan.FromSeconds(30)), "the test form did not show");
         Application.DoEvents();

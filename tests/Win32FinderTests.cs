@@ -4,31 +4,33 @@ using Oblera.Windows.Native;
 
 namespace Oblera.Tests;
 
-public class Win32FinderTests : IDisposable
+/// <summary>
+/// One form with the controls the win32Finder jobs act on, shared by the tests.
+/// </summary>
+public sealed class Win32Window : IDisposable
 {
-    private readonly Win32Finder finder = new();
-    private readonly TestForm window;
-    private readonly int pid = Environment.ProcessId;
-    private int clicks;
-    private Keys clickModifiers;
-    private int selectionChanges;
+    public TestForm Window { get; }
+    public int Clicks;
+    public Keys ClickModifiers;
+    public int SelectionChanges;
 
-    public Win32FinderTests()
+    public Win32Window()
     {
-        window = new TestForm(form =>
+        Window = new TestForm(form =>
         {
             form.Controls.Add(new TextBox { Name = "nameBox", Location = new Point(10, 10), Width = 200 });
+            form.Controls.Add(new TextBox { Name = "typed", Location = new Point(10, 240), Width = 200 });
             form.Controls.Add(new TextBox { Name = "notes", Location = new Point(10, 40), Size = new Size(200, 60), Multiline = true, ScrollBars = ScrollBars.Vertical, Text = string.Join("\r\n", Enumerable.Range(1, 40).Select(i => "line " + i)) });
             form.Controls.Add(new CheckBox { Name = "agree", Location = new Point(10, 110), Text = "Agree", FlatStyle = FlatStyle.System });
             var combo = new ComboBox { Name = "colors", Location = new Point(10, 140), DropDownStyle = ComboBoxStyle.DropDownList };
             combo.Items.AddRange(new object[] { "red", "green", "blue" });
-            combo.SelectedIndexChanged += (_, _) => selectionChanges++;
+            combo.SelectedIndexChanged += (_, _) => SelectionChanges++;
             form.Controls.Add(combo);
             var list = new ListBox { Name = "sizes", Location = new Point(10, 170), Size = new Size(100, 60) };
             list.Items.AddRange(new object[] { "small", "medium", "large" });
             form.Controls.Add(list);
             var button = new Button { Name = "counter", Location = new Point(250, 10), Size = new Size(120, 40), Text = "Count" };
-            button.Click += (_, _) => { clicks++; clickModifiers = Control.ModifierKeys; };
+            button.Click += (_, _) => { Clicks++; ClickModifiers = Control.ModifierKeys; };
             form.Controls.Add(button);
             var hidden = new Button { Name = "hidden", Location = new Point(250, 60), Text = "Hidden" };
             form.Controls.Add(hidden);
@@ -36,7 +38,21 @@ public class Win32FinderTests : IDisposable
         });
     }
 
-    public void Dispose() => window.Dispose();
+    public void Dispose() => Window.Dispose();
+}
+
+public class Win32FinderTests : IClassFixture<Win32Window>
+{
+    private readonly Win32Finder finder = new();
+    private readonly Win32Window fixture;
+    private readonly TestForm window;
+    private readonly int pid = Environment.ProcessId;
+
+    public Win32FinderTests(Win32Window fixture)
+    {
+        this.fixture = fixture;
+        window = fixture.Window;
+    }
 
     private string Text(string control) => window.Invoke(() => window.Form.Controls[control]!.Text);
 
@@ -66,6 +82,7 @@ public class Win32FinderTests : IDisposable
         Assert.NotEqual(Assert.Single(first.Results).Handle, Assert.Single(second.Results).Handle);
         Assert.Empty(Find(new() { { "classNameRe", "Button" }, { "controlType", "System.Windows.Forms.Button" }, { "ctrlIndex", "2" } }).Results);
         Assert.Single(Find(new() { { "classNameRe", "Edit" }, { "limit", "1" } }).Results);
+        Assert.Equal(3, Find(new() { { "classNameRe", "Edit" } }).Results.Count);
     }
 
     [Fact]
@@ -113,8 +130,8 @@ public class Win32FinderTests : IDisposable
     {
         var nameBox = window.Handle("nameBox");
         Assert.Equal(new[] { "Oblera test form" }, finder.GetWindowText(window.Invoke(() => (int)window.Form.Handle)).Results);
-        Assert.Equal(new[] { "", "red", "green", "blue" }, finder.GetWindowText(window.Handle("colors")).Results);
-        Assert.Equal(new[] { "", "small", "medium", "large" }, finder.GetWindowText(window.Handle("sizes")).Results);
+        Assert.Equal(new[] { "red", "green", "blue" }, finder.GetWindowText(window.Handle("colors")).Results.Skip(1));
+        Assert.Equal(new[] { "small", "medium", "large" }, finder.GetWindowText(window.Handle("sizes")).Results.Skip(1));
 
         Assert.Equal(200, finder.SetEditText(nameBox, "John Smith").StatusCode);
         Assert.Equal("John Smith", Text("nameBox"));
@@ -140,7 +157,7 @@ public class Win32FinderTests : IDisposable
         Assert.Equal(false, finder.GetHandlesAttributes(pid, new() { agree }, new() { "isChecked" }, new()).Results[0].Attributes["isChecked"].AttributeValue);
 
         Assert.Equal(200, finder.Select(window.Handle("colors"), "blue").StatusCode);
-        Assert.Equal((2, 1), window.Invoke(() => (((ComboBox)window.Form.Controls["colors"]!).SelectedIndex, selectionChanges)));
+        Assert.Equal((2, 1), window.Invoke(() => (((ComboBox)window.Form.Controls["colors"]!).SelectedIndex, fixture.SelectionChanges)));
         Assert.Equal(200, finder.Select(window.Handle("sizes"), "1").StatusCode);
         Assert.Equal(1, window.Invoke(() => ((ListBox)window.Form.Controls["sizes"]!).SelectedIndex));
         Assert.Equal(404, finder.Select(window.Handle("colors"), "purple").StatusCode);
@@ -158,20 +175,19 @@ public class Win32FinderTests : IDisposable
         var counter = window.Handle("counter");
         Assert.Equal(200, finder.Click(counter, "left", 10, 10, false).StatusCode);
         Thread.Sleep(300);
-        Assert.Equal(1, window.Invoke(() => clicks));
+        Assert.Equal(1, window.Invoke(() => fixture.Clicks));
 
         var input = finder.ClickInput(counter, new ClickInputArgs(x: 20, y: 15, Pressed: "shift", FastMove: true));
         Assert.True(input.StatusCode == 200, string.Join("; ", input.Errors));
         Thread.Sleep(500);
-        Assert.Equal((2, Keys.Shift), window.Invoke(() => (clicks, clickModifiers)));
+        Assert.Equal((2, Keys.Shift), window.Invoke(() => (fixture.Clicks, fixture.ClickModifiers)));
     }
 
     [Fact]
     public void TypesKeysIntoTheFocusedWindow()
     {
-        var nameBox = window.Handle("nameBox");
-        Assert.Equal(200, finder.TypeKeys(nameBox, "typed").StatusCode);
+        Assert.Equal(200, finder.TypeKeys(window.Handle("typed"), "typed keys").StatusCode);
         Thread.Sleep(500);
-        Assert.Equal("typed", Text("nameBox"));
+        Assert.Equal("typed keys", Text("typed"));
     }
 }

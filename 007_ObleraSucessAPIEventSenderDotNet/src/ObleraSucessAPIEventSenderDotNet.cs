@@ -31,11 +31,13 @@ namespace ObleraSucessAPIEventSenderDotNet
         public static string FAILURE_STATUS = "failure";
 
 
+        /// <summary>
+        /// One instance for the process: a second live EventSource with the same Guid sends nothing.
+        /// </summary>
+        private static readonly ObleraEventSource el = new ObleraEventSource();
+
         public static void SendObleraEvent(string component, string message, string context)
         {
-            // A new EventSource is built on every call and never disposed, so each event registers
-            // a separate provider instance under the same name and Guid.
-            ObleraEventSource el = new ObleraEventSource();
             el.Oblera_Event(component, message, context);
         }
     }
