@@ -7,6 +7,8 @@ cd "$(dirname "$0")"
 dotnet build Oblera.sln -v q -nologo
 ./publish.sh 008_Agent out/agent
 ./publish.sh tests out/tests
+export OBLERA_LOG_RECORDS="$(stubs/LogService/start.sh)"
+trap 'kill "$(cat out/log-service/pid)" 2>/dev/null || true' EXIT
 passed=0; failed=0; status=0
 for class in $(./wine.sh out/tests/Oblera.Tests.exe -list classes 2>/dev/null | tr -d '\r' | grep '^Oblera\.Tests\.'); do
     set +e

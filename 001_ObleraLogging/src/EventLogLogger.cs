@@ -10,8 +10,7 @@ public class EventLogLogger : Logger
         using (EventLog eventLog = new EventLog("Application"))
         {
             eventLog.Source = "Application";
-            // Only the level is written; the message and data are not included.
-            eventLog.WriteEntry($"({level})", EventLogEntryType.Information);
+            eventLog.WriteEntry($"({level}) {message}", EventLogEntryType.Information);
         }
     }
 }

@@ -37,8 +37,8 @@ public class SumoLogger : Logger
         // Captured once here, so every entry from this instance carries the same user, machine,
         // version and process start time.
         Metadata = new LogMetadata(
-            Environment.UserName,
             Environment.MachineName,
+            Environment.UserName,
             Assembly.GetExecutingAssembly()?.GetName().Version?.ToString(),
             Process.GetCurrentProcess().StartTime.ToString());
     }
