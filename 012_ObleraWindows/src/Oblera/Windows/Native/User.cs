@@ -19,16 +19,12 @@ namespace Oblera.Windows.Native
         public const int GWL_EXSTYLE = -20;
         public const int GWL_USERDATA = -21;
 
-        public const uint WM_SETTEXT = 0x000C;
         public const uint WM_GETTEXT = 0x000D;
         public const uint WM_GETTEXTLENGTH = 0x000E;
-        public const uint WM_KEYDOWN = 0x0100;
-        public const uint WM_KEYUP = 0x0101;
         public const uint WM_CHAR = 0x0102;
         public const uint WM_COMMAND = 0x0111;
         public const uint WM_HSCROLL = 0x0114;
         public const uint WM_VSCROLL = 0x0115;
-        public const uint WM_MOUSEMOVE = 0x0200;
         public const uint WM_LBUTTONDOWN = 0x0201;
         public const uint WM_LBUTTONUP = 0x0202;
         public const uint WM_LBUTTONDBLCLK = 0x0203;
