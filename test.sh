@@ -9,8 +9,12 @@ dotnet build Oblera.sln -v q -nologo
 ./publish.sh tests out/tests
 export OBLERA_LOG_RECORDS="$(stubs/LogService/start.sh)"
 trap 'kill "$(cat out/log-service/pid)" 2>/dev/null || true' EXIT
+classes=$(./wine.sh out/tests/Oblera.Tests.exe -list classes 2>/dev/null | tr -d '\r' | grep '^Oblera\.Tests\.' || true)
+if [ -z "$classes" ]; then
+    echo "no test classes listed by out/tests/Oblera.Tests.exe"; exit 1
+fi
 passed=0; failed=0; status=0
-for class in $(./wine.sh out/tests/Oblera.Tests.exe -list classes 2>/dev/null | tr -d '\r' | grep '^Oblera\.Tests\.'); do
+for class in $classes; do
     set +e
     timeout 600 ./wine.sh out/tests/Oblera.Tests.exe -class "$class" "$@" 2>&1 | tr -d '\000' | tee out/tests.log
     code=${PIPESTATUS[0]}
