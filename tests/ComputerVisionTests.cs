@@ -153,5 +153,17 @@ public class ComputerVisionTests : IClassFixture<CvFixture>
         Assert.Equal(0.25, BitmapCompare.GetBitmapDifferencePercentage(first, other), 3);
         Assert.False(BitmapCompare.AreBitmapsEqual(first, larger));
         Assert.Equal(300, BitmapCompare.GetBitmapDifferencePercentage(first, larger));
+        Assert.True(BitmapCompare.AreBitmapsEqual(first, first));
+        Assert.Equal(0, BitmapCompare.GetBitmapDifferencePercentage(first, first));
+
+        using var argb = new Bitmap(20, 10);
+        using var rgb = new Bitmap(20, 10, System.Drawing.Imaging.PixelFormat.Format24bppRgb);
+        foreach (var bitmap in new[] { argb, rgb })
+        {
+            using var graphics = Graphics.FromImage(bitmap);
+            graphics.Clear(Color.FromArgb(10, 20, 30));
+        }
+        Assert.True(BitmapCompare.AreBitmapsEqual(argb, rgb));
+        Assert.Equal(0, BitmapCompare.GetBitmapDifferencePercentage(argb, rgb));
     }
 }

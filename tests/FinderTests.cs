@@ -11,6 +11,8 @@ public class FinderTests
         Assert.Equal(30005, NameMappings.PropertyNameToId["UIA_NamePropertyId"]);
         Assert.Equal("UIA_AutomationIdPropertyId", NameMappings.PropertyIdToName[30011]);
         Assert.Equal(30020, NameMappings.PropertyNameToId["UIA_NativeWindowHandlePropertyId"]);
+        Assert.Equal(50000, NameMappings.ControlTypeToId["UIA_ButtonControlTypeId"]);
+        Assert.Equal("UIA_EditControlTypeId", NameMappings.IdToControlType[50004]);
     }
 
     [Fact]

@@ -9,8 +9,14 @@ public class MessagesTests
 {
     public class Calculator
     {
+        public event Action<object?>? Announced;
         public int Add(int a, int b) => a + b;
         public void Fail() => throw new InvalidOperationException("failed on purpose");
+        public int Announce(int value)
+        {
+            Announced?.Invoke(value);
+            return value;
+        }
     }
 
     [Fact]
@@ -20,7 +26,7 @@ public class MessagesTests
         using var server = new NamedPipeServerStream(name, PipeDirection.InOut, 1, PipeTransmissionMode.Message, PipeOptions.Asynchronous);
         using var client = new NamedPipeClientStream(".", name, PipeDirection.InOut, PipeOptions.Asynchronous);
         await Task.WhenAll(server.WaitForConnectionAsync(), client.ConnectAsync());
-        var hub = new ChannelHub(new StreamCommunication(server), new Dictionary<string, IChannel> { { "calc", new RpcChannel<Calculator>(new()) } });
+        var hub = new ChannelHub(new StreamCommunication(server) { BufferSize = 16 }, new Dictionary<string, IChannel> { { "calc", new RpcChannel<Calculator>(new()) } });
         using var stop = new CancellationTokenSource();
         var running = Task.Run(() => hub.Run(stop.Token));
         var clientSide = new StreamCommunication(client);
@@ -28,7 +34,7 @@ public class MessagesTests
         async Task<JObject> Call(string method, params object[] arguments)
         {
             await clientSide.Send(new { channelName = "calc", payload = new { methodName = method, arguments }, metadata = new { id = method } }, default);
-            return (await clientSide.Receive<JObject>(default)).Single();
+            return (await clientSide.Receive<JObject>(default).WaitAsync(TimeSpan.FromSeconds(10))).Single();
         }
 
         var response = await Call("Add", 2, 3);
@@ -53,5 +59,33 @@ public class MessagesTests
         var bytes = serializer.Serialize(new MessageMetadata("a")).Concat(serializer.Serialize(new MessageMetadata("b"))).ToArray();
         Assert.Equal("{\"id\":\"a\"}\f", Encoding.UTF8.GetString(serializer.Serialize(new MessageMetadata("a"))));
         Assert.Equal(new[] { "a", "b" }, serializer.Deserialize<MessageMetadata>(bytes).Select(m => m.Id));
+    }
+}
+
+/// <summary>
+/// In a process of its own: under Wine, the pipes of MessagesTests disturbed a later pipe of the same process.
+/// </summary>
+public class NamedPipeHubTests
+{
+    [Fact]
+    public async Task NamedPipeHubSendsEachEventOnceToEachNextClient()
+    {
+        var name = "oblera-test-" + Guid.NewGuid();
+        var hub = new NamedPipeChannelHub(name, new Dictionary<string, IChannel> { { "calc", new RpcChannel<MessagesTests.Calculator>(new()) } });
+        _ = Task.Run(() => hub.Run());
+        for (var round = 0; round < 2; round++)
+        {
+            using var pipe = new NamedPipeClientStream(".", name, PipeDirection.InOut, PipeOptions.Asynchronous);
+            await pipe.ConnectAsync(10000);
+            pipe.ReadMode = PipeTransmissionMode.Message;
+            var clientSide = new StreamCommunication(pipe);
+            await clientSide.Send(new { channelName = "calc", payload = new { methodName = "Announce", arguments = new[] { round } }, metadata = new { id = "announce" } }, default);
+            var types = new List<MessageType>();
+            while (!types.Contains(MessageType.Response))
+            {
+                types.AddRange((await clientSide.Receive<JObject>(default).WaitAsync(TimeSpan.FromSeconds(10))).Select(m => (MessageType)(int)m["type"]!));
+            }
+            Assert.Equal(new[] { MessageType.Event, MessageType.Response }, types);
+        }
     }
 }

@@ -60,14 +60,22 @@ public class ApplicationLogger : Logger
         RemoteLogger.Log(level, message, data);
     }
 
+    static System.Timers.Timer _logsCountResetTimer;
+
     /// <summary>
-    /// Each logger instance starts its own hourly timer, yet every timer clears the one static
-    /// count shared by all instances.
+    /// The first logger starts the one hourly timer that clears the static count shared by all
+    /// instances.
     /// </summary>
     private void InitializeLogsCountResetTimer()
     {
+        lock (_lockObject)
+        {
+            if (_logsCountResetTimer != null)
+                return;
+            _logsCountResetTimer = new System.Timers.Timer(60 * 60 * 1000);
+        }
         // Reset remote log count metric every one hour
-        var timer = new System.Timers.Timer(60 * 60 * 1000);
+        var timer = _logsCountResetTimer;
         timer.Start();
 
         timer.Elapsed += (sender, args) =>

@@ -6,8 +6,8 @@ using System.Runtime.InteropServices;
 namespace ComputerVision;
 
 /// <summary>
-/// Byte-level comparison of two GDI+ bitmaps. Both methods compare raw locked memory, so padding
-/// bytes at the end of each row and any pixel-format difference count as differences.
+/// Byte-level comparison of two GDI+ bitmaps. Both methods compare raw locked memory in the first
+/// bitmap's pixel format, so padding bytes at the end of each row count as differences.
 /// </summary>
 static class BitmapCompare
 {
@@ -25,16 +25,19 @@ static class BitmapCompare
         if (bmp1.Width != bmp2.Width || bmp1.Height != bmp2.Height)
             return false;
 
-        // Each bitmap is locked in its own pixel format. Two images that look the same but use
-        // different formats can still compare unequal.
+        if (bmp1 == bmp2)
+            return true;
+
+        // Both bitmaps are locked in the first one's pixel format, so both buffers have its stride.
         BitmapData data1 = bmp1.LockBits(new Rectangle(0, 0, bmp1.Width, bmp1.Height), ImageLockMode.ReadOnly,
             bmp1.PixelFormat);
-        BitmapData data2 = bmp2.LockBits(new Rectangle(0, 0, bmp2.Width, bmp2.Height), ImageLockMode.ReadOnly,
-            bmp2.PixelFormat);
+        BitmapData data2 = null;
 
         try
         {
-            // The buffer length comes from the first bitmap's stride only. For example, a 100x50
+            data2 = bmp2.LockBits(new Rectangle(0, 0, bmp2.Width, bmp2.Height), ImageLockMode.ReadOnly,
+                bmp1.PixelFormat);
+            // The buffer length comes from the first bitmap's stride. For example, a 100x50
             // image at 32bpp has a stride of 400, giving 20,000 bytes.
             var bytes = Math.Abs(data1.Stride) * bmp1.Height;
             byte[] buffer1 = new byte[bytes];
@@ -57,7 +60,8 @@ static class BitmapCompare
             // Unlocking in finally releases both locks even after the early return inside the
             // loop.
             bmp1.UnlockBits(data1);
-            bmp2.UnlockBits(data2);
+            if (data2 != null)
+                bmp2.UnlockBits(data2);
         }
     }
 
@@ -78,10 +82,15 @@ static class BitmapCompare
             return 300; // Maximum difference for different sized bitmaps
         }
 
+        if (bmp1 == bmp2) {
+            return 0;
+        }
+
         BitmapData data1 = bmp1.LockBits(new Rectangle(0, 0, bmp1.Width, bmp1.Height), ImageLockMode.ReadOnly, bmp1.PixelFormat);
-        BitmapData data2 = bmp2.LockBits(new Rectangle(0, 0, bmp2.Width, bmp2.Height), ImageLockMode.ReadOnly, bmp2.PixelFormat);
+        BitmapData data2 = null;
 
         try {
+            data2 = bmp2.LockBits(new Rectangle(0, 0, bmp2.Width, bmp2.Height), ImageLockMode.ReadOnly, bmp1.PixelFormat);
             var bytes = Math.Abs(data1.Stride) * bmp1.Height;
             byte[] buffer1 = new byte[bytes];
             byte[] buffer2 = new byte[bytes];
@@ -101,7 +110,8 @@ static class BitmapCompare
         }
         finally {
             bmp1.UnlockBits(data1);
-            bmp2.UnlockBits(data2);
+            if (data2 != null)
+                bmp2.UnlockBits(data2);
         }
     }
 }

@@ -80,10 +80,13 @@ public class CvChannel {
 
         // On the first call _lastImageCalculated is null, and AreBitmapsEqual returns false, so
         // inference always runs once.
-        if (BitmapCompare.AreBitmapsEqual(bitmap, _lastImageCalculated))
+        if (BitmapCompare.AreBitmapsEqual(bitmap, _lastImageCalculated)) {
+            bitmap.Dispose();
             return _lastResponseSent;
+        }
         // The cache is updated before inference. If inference throws, the next identical screen
         // returns the previous _lastResponseSent.
+        _lastImageCalculated?.Dispose();
         _lastImageCalculated = bitmap;
             
         using MemoryStream stream = new MemoryStream();

@@ -108,10 +108,14 @@ namespace Oblera.Windows.Tracing
             }
         }
         /// <summary>
-        /// Resumes processing after <see cref="Pause"/>.
+        /// Resumes processing after <see cref="Pause"/>, which dropped the session: a new one is traced.
         /// </summary>
         public void Resume()
         {
+            if (session == null)
+            {
+                Trace();
+            }
             session.Source.Process();
         }
     }

@@ -29,9 +29,9 @@ namespace FinderChannel
         public static IReadOnlyDictionary<int, string> PropertyIdToName = PropertyNameToId.Reverse();
 
         /// <summary>
-        /// This table reads UIA_PropertyIds as well, so its contents equal PropertyNameToId.
+        /// Keys are the constant field names of UIA_ControlTypeIds, such as "UIA_ButtonControlTypeId".
         /// </summary>
-        public static IReadOnlyDictionary<string, int> ControlTypeToId = typeof(UIA_PropertyIds).StaticFields<int>().AsDict();
+        public static IReadOnlyDictionary<string, int> ControlTypeToId = typeof(UIA_ControlTypeIds).StaticFields<int>().AsDict();
         public static IReadOnlyDictionary<int, string> IdToControlType = ControlTypeToId.Reverse();
 
     }

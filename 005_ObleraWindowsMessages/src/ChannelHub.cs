@@ -65,17 +65,23 @@ public class ChannelHub {
         }
     }
 
+    private bool channelEventsRegistered;
+    private CancellationToken channelEventsToken;
+
     private void RegisterChannelEvents(CancellationToken token) {
 
-        if (Communication == null) {
+        // Each run hands its token to the handlers, which are added only once.
+        channelEventsToken = token;
+        if (Communication == null || channelEventsRegistered) {
             return;
         }
+        channelEventsRegistered = true;
 
         foreach (var channelName in Channels.Keys) {
             Channels[channelName].GeneralEvent += (name, data) => {
                 var summary = OutgoingMessage.Event(name, data, new EventMetadata(channelName));
 
-                Communication!.Send(summary, token);
+                Communication!.Send(summary, channelEventsToken);
             };
         }
     }

@@ -47,7 +47,9 @@ public class NamedPipeChannelHub: ChannelHub {
     public void Disconnect() {
         if (this.stream != null) {
             Console.WriteLine("NamedPipeChannelHub disconnecting");
-            this.stream!.Disconnect();
+            if (this.stream.IsConnected) {
+                this.stream.Disconnect();
+            }
             this.stream.Dispose();
         }
     }

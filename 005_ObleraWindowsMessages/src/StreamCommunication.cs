@@ -7,8 +7,8 @@ using System.Threading.Tasks;
 namespace Oblera.Windows.Messages;
 
 /// <summary>
-/// Sends and receives JSON messages over one stream; each Receive call deserializes whatever a
-/// single read returned, which may hold several messages.
+/// Sends and receives JSON messages over one stream; each Receive call deserializes the messages
+/// that the reads so far completed with a form feed, which may be several or none.
 /// </summary>
 public class StreamCommunication : ICommunication
 {
@@ -18,16 +18,32 @@ public class StreamCommunication : ICommunication
 
     JsonMessageSerializer serializer = new JsonMessageSerializer();
 
+    byte[] pending = [];
+
     public async Task<IEnumerable<T>> Receive<T>(CancellationToken token)
     {
-        var data = await ReadAsync(token);
-        return serializer.Deserialize<T>(data);
+        var data = pending.Concat(await ReadAsync(token)).ToArray();
+        // A message larger than one read, or split across reads, waits for the rest.
+        var end = Array.LastIndexOf(data, (byte)'\f') + 1;
+        pending = data[end..];
+        return serializer.Deserialize<T>(data[..end]);
     }
+
+    SemaphoreSlim sending = new SemaphoreSlim(1);
 
     public async Task Send(object data, CancellationToken token)
     {
         var bytes = serializer.Serialize(data);
-        await stream.WriteAsync(bytes, token);
+        // An event and a response can be sent at once; their writes must not overlap.
+        await sending.WaitAsync(token);
+        try
+        {
+            await stream.WriteAsync(bytes, token);
+        }
+        finally
+        {
+            sending.Release();
+        }
     }
 
     public async Task<byte[]> ReadAsync(CancellationToken token)
