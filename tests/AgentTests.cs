@@ -75,4 +75,12 @@ public class AgentTests : IClassFixture<AgentProcess>
 
         Assert.False(agent.Process.HasExited);
     }
+
+    [Fact]
+    public async Task KeepsItsMessageLoopRunningWhileThePipeCannotBeCreated()
+    {
+        (await Connect()).Pipe.Dispose();
+        using var second = new AgentProcess();
+        Assert.True(second.Process.WaitForInputIdle(30000), "the second agent's UI thread never waited for messages");
+    }
 }

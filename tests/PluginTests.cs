@@ -49,8 +49,10 @@ public class PluginTests
             Assert.Contains("Unknown opType: Mfc.CView_m_pDocument", (string)(await Request(pipe, "{\"opType\": \"Mfc.CView_m_pDocument\"}"))["error"]!["message"]!);
             Assert.Contains("Missing parameter practiceId", (string)(await Request(pipe, "{\"opType\": \"GetDiagnosisCodeLibId\"}"))["error"]!["message"]!);
         }
+        var reconnect = System.Diagnostics.Stopwatch.StartNew();
         using (var pipe = await Connect())
         {
+            Assert.True(reconnect.Elapsed < TimeSpan.FromSeconds(3), $"the next client waited {reconnect.Elapsed}");
             var hostOperation = await Request(pipe, "{\"opType\": \"GetCurrentEnvUserId\", \"metadata\": {\"id\": \"m2\"}}");
             Assert.Contains("NextGen.EMR.Cache", (string)hostOperation["error"]!["message"]!);
             Assert.Equal("m2", (string)hostOperation["metadata"]!["id"]!);

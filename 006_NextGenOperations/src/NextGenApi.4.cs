@@ -107,6 +107,9 @@ namespace NextGenOperations
         public static string GetCurrentEncounterId()
         {
             object treeItemData = CMainFrame_GetCurrentTreeData(GetCMainFrame(Mfc.AfxGetApp()));
+            if (treeItemData == null) {
+                return null;
+            }
             string value = Util.GetValue<string>(treeItemData, _TREE_ITEM_DATA_parent_enc_id);
             // A GUID string with hyphens is 36 characters long. The parent encounter id is
             // preferred, and enc_id is only the fallback. Returns null when neither holds a full

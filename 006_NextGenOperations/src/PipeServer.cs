@@ -38,6 +38,7 @@ namespace NextGenOperations
         // Request queue and processor
         private readonly BlockingCollection<string> _requestQueue;
         private Task _requestProcessorTask;
+        private CancellationTokenSource _requestProcessorCancellationTokenSource;
         private readonly object _pipeStreamLock = new object();
         private readonly object _processorLock = new object();
 
@@ -243,7 +244,10 @@ namespace NextGenOperations
                     _requestQueue.TryTake(out _);
                 }
 
-                _requestProcessorTask = Task.Run(async () => await ProcessRequestQueueAsync());
+                // The processor's own token ends it when its client leaves.
+                _requestProcessorCancellationTokenSource = CancellationTokenSource.CreateLinkedTokenSource(_cancellationTokenSource.Token);
+                var token = _requestProcessorCancellationTokenSource.Token;
+                _requestProcessorTask = Task.Run(async () => await ProcessRequestQueueAsync(token));
                 LogInfo("Request processor started");
             }
         }
@@ -263,9 +267,9 @@ namespace NextGenOperations
                     // Wait for the task to complete without blocking
                     try
                     {
-                        // Blocks the calling thread for up to 5 seconds. A processor waiting in
-                        // the queue only stops when the token is cancelled, so between clients
-                        // this wait usually ends by timing out.
+                        // Cancelling the processor's token ends its wait in the queue; only a
+                        // request still being handled can hold this wait, for up to 5 seconds.
+                        _requestProcessorCancellationTokenSource.Cancel();
                         if (!_requestProcessorTask.Wait(TimeSpan.FromSeconds(5)))
                         {
                             LogError("Request processor did not stop within timeout");
@@ -277,16 +281,17 @@ namespace NextGenOperations
                     }
 
                     _requestProcessorTask = null;
+                    _requestProcessorCancellationTokenSource.Dispose();
                     LogInfo("Request processor stopped");
                 }
             }
         }
 
-        private async Task ProcessRequestQueueAsync()
+        private async Task ProcessRequestQueueAsync(CancellationToken cancellationToken)
         {
             try
             {
-                foreach (var request in _requestQueue.GetConsumingEnumerable(_cancellationTokenSource.Token))
+                foreach (var request in _requestQueue.GetConsumingEnumerable(cancellationToken))
                 {
                     // Requests that arrive after the client has gone are dropped rather than
                     // written to a closed pipe.

@@ -24,8 +24,7 @@ namespace NextGenOperations
         /// </summary>
         internal static void Configure(string configuration)
         {
-            // Locking on the type serializes concurrent Configure calls, but ObleraSendEvent reads
-            // the dictionary without taking this lock.
+            // Locking on the type serializes concurrent Configure calls and ObleraSendEvent's copy.
             lock (typeof(SuccessAPIHelper))
             {
                 try
@@ -52,7 +51,11 @@ namespace NextGenOperations
         internal static void ObleraSendEvent(string message, Status status)
         {
             // Create a copy of the context dictionary
-            Dictionary<string, string> contextCopy = new Dictionary<string, string>(context);
+            Dictionary<string, string> contextCopy;
+            lock (typeof(SuccessAPIHelper))
+            {
+                contextCopy = new Dictionary<string, string>(context);
+            }
             
             // Check if the injection identifier exists in the copy
             if (!contextCopy.ContainsKey(ObleraSuccessAPISender.SUCCESS_API_INJECTION_IDENTIFIER))

@@ -48,15 +48,15 @@ namespace Oblera.Windows.DllEvents
 
         private static EventFilterResponse FilterEvents(string providerName, string eventName)
         {
-            if (providerName == ACCEPTED_PROVIDER_NAME && eventName == ACCEPTED_EVENT_NAME)
+            // The filter is first asked about the provider with no event name.
+            if (providerName == ACCEPTED_PROVIDER_NAME && (eventName == null || eventName == ACCEPTED_EVENT_NAME))
             {
                 return EventFilterResponse.AcceptEvent;
             }
             else
             {
-                // Any other name rejects the whole provider, so a provider only partly matching
-                // receives no further callbacks.
-                return EventFilterResponse.RejectProvider;
+                // Another provider is rejected whole; another event of this provider alone.
+                return providerName == ACCEPTED_PROVIDER_NAME ? EventFilterResponse.RejectEvent : EventFilterResponse.RejectProvider;
             }
         }
 

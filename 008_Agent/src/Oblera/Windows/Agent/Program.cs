@@ -75,9 +75,8 @@ namespace Oblera.Windows.Agent {
                     // A fresh hub is built on every pass, so the failed one is disconnected before
                     // retrying.
                     hub?.Disconnect();
-                    // Sleeps the calling thread, which is the form's UI thread until the first
-                    // await yields.
-                    Thread.Sleep(sleepTime);
+                    // Waits without holding the form's UI thread, which runs this loop.
+                    await Task.Delay(sleepTime);
                 }
             }
         }

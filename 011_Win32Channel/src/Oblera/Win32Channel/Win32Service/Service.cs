@@ -250,7 +250,7 @@ namespace Oblera.Win32Channel.Win32Service
                 {
                     TextsAddList(Handle,ref Texts);
                 }
-                else if (ClassNameV.Contains("EditBox") || ClassNameV.Contains(".Edit."))
+                else if (ClassNameV.Contains("EditBox") || ClassNameV.Contains(".Edit.", StringComparison.OrdinalIgnoreCase) || ClassNameV.Equals("Edit", StringComparison.OrdinalIgnoreCase))
                 {
                     TextsAddEdit(Handle,ref Texts);
                 }
@@ -629,6 +629,7 @@ namespace Oblera.Win32Channel.Win32Service
             int LastError = System.Runtime.InteropServices.Marshal.GetLastWin32Error();
             if (LastError != 0)
             {
+                remoteMemory.Cleanup();
                 return User.HandleWin32Error(LastError, "SendMessage");
             }
             Result<string, Exception> ReadMessage = remoteMemory.Read();
@@ -660,11 +661,16 @@ namespace Oblera.Win32Channel.Win32Service
             int LastError = System.Runtime.InteropServices.Marshal.GetLastWin32Error();
             if (LastError != 0)
             {
+                remoteMemory.Cleanup();
                 return User.HandleWin32Error(LastError, "GetControlType");
             }
-            // unwrap throws if the read failed, and nothing in this method catches it.
-            string CType = remoteMemory.Read().unwrap();
+            Result<string, Exception> ReadMessage = remoteMemory.Read();
             remoteMemory.Cleanup();
+            if (ReadMessage.isErr())
+            {
+                return ReadMessage;
+            }
+            string CType = ReadMessage.unwrap();
 
             return Result<string, Exception>.Ok(CType.Split(", ")[0]);
         }
