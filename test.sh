@@ -5,7 +5,7 @@
 set -euo pipefail
 cd "$(dirname "$0")"
 dotnet build Oblera.sln -v q -nologo
-./publish.sh 008_Agent out/agent
+./publish.sh src/Oblera.Windows.Agent out/agent
 ./publish.sh tests out/tests
 export OBLERA_LOG_RECORDS="$(stubs/LogService/start.sh)"
 trap 'kill "$(cat out/log-service/pid)" 2>/dev/null || true' EXIT

@@ -1,6 +1,6 @@
 // Stand-in for SixLabors.ImageSharp.Drawing, whose served versions are paid: the SolidPen,
-// DrawPolygon and DrawText that 002's Inferer calls. It draws for real: outlines as one-pixel-wide
-// lines of the pen's width, text as its glyph outlines from SixLabors.Fonts, filled.
+// DrawPolygon and DrawText that ComputerVision's Inferer calls. It draws for real: outlines as
+// one-pixel-wide lines of the pen's width, text as its glyph outlines from SixLabors.Fonts, filled.
 using System.Numerics;
 using SixLabors.Fonts;
 using SixLabors.ImageSharp.PixelFormats;

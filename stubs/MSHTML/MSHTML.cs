@@ -1,6 +1,7 @@
-// Stand-in for the MSHTML COM interop assembly (the type library of Internet Explorer's mshtml.dll),
-// which no package serves. Declarations only of what 011's Service calls, as IDispatch interfaces
-// called by their dispatch ids; the document object of the real browser does the work.
+// Stand-in for the MSHTML COM interop assembly (the type library of Internet Explorer's
+// mshtml.dll), which no package serves. Declarations only of what Oblera.Win32Channel's Service
+// calls, as IDispatch interfaces called by their dispatch ids; the document object of the real
+// browser does the work.
 using System.Runtime.InteropServices;
 
 namespace MSHTML

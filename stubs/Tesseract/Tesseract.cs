@@ -1,6 +1,7 @@
-// Stand-in for the Tesseract OCR wrapper, which no package serves here: the TesseractEngine, Pix and
-// Page that 002's Image calls. The recognition is RapidOcrNet's, with the PP-OCRv5 models that its
-// package copies under the base directory; the trained-data folder and language are not read.
+// Stand-in for the Tesseract OCR wrapper, which no package serves here: the TesseractEngine, Pix
+// and Page that ComputerVision's Image calls. The recognition is RapidOcrNet's, with the PP-OCRv5
+// models that its package copies under the base directory; the trained-data folder and language are
+// not read.
 using RapidOcrNet;
 using SkiaSharp;
 

@@ -1,7 +1,8 @@
 // Stand-in for the UI Automation COM interop assembly (the type library of the Windows UI
 // Automation client, UIAutomationCore.dll), which no package serves. COM declarations only: the
-// coclass, interfaces, enums and ids that 004 calls, each interface in the IDL's slot order, with
-// placeholders for slots before a called one that 004 does not call. The real server does the work.
+// coclass, interfaces, enums and ids that FinderChannel calls, each interface in the IDL's slot
+// order, with placeholders for slots before a called one that FinderChannel does not call. The real
+// server does the work.
 using System.Runtime.InteropServices;
 
 namespace UIAutomationClient
