@@ -62,8 +62,7 @@ namespace FinderChannel
                 throw new Exception($"missing row in grid({handle}): {i}");
             }
 
-            IUIAutomationLegacyIAccessiblePattern accessiblePattern;
-            accessiblePattern = row.GetLegacyAccessiblePattern();
+            IUIAutomationLegacyIAccessiblePattern accessiblePattern = row.GetLegacyAccessiblePattern();
             if (accessiblePattern == null)
             {
                 throw new Exception("row element doesn't have legacy accessible pattern");
@@ -133,10 +132,10 @@ namespace FinderChannel
         public List<FindResult> FindTopMostWindows(int pid, string? classNameRegex, string? titleRegex, string? automationId)
         {
             var propertyIds = new List<int>() {
-                30012, // class name
-                30020, // localized control type
-                30005, // name (ie. this is the title for a window or text for labels)
-                30011, // automation id
+                UIA_PropertyIds.UIA_ClassNamePropertyId,
+                UIA_PropertyIds.UIA_NativeWindowHandlePropertyId,
+                UIA_PropertyIds.UIA_NamePropertyId, // the title for a window or text for labels
+                UIA_PropertyIds.UIA_AutomationIdPropertyId,
              };
             var cacheRequest = CreateCacheRequest(propertyIds);
             var condition = CreateCondition(pid, automationId);
@@ -156,7 +155,7 @@ namespace FinderChannel
         static IUIAutomationCondition CreateCondition(int pid, string? automationId)
         {
             var processCondition = AutomationGlobals.Auto.CreatePropertyCondition(
-                30002, // process id
+                UIA_PropertyIds.UIA_ProcessIdPropertyId,
                 pid
             );
             if (automationId != null)
@@ -164,7 +163,7 @@ namespace FinderChannel
                 return AutomationGlobals.Auto.CreateAndCondition(
                         processCondition,
                     AutomationGlobals.Auto.CreatePropertyCondition(
-                        30011, // automation id
+                        UIA_PropertyIds.UIA_AutomationIdPropertyId,
                         automationId
                     )
                  );
@@ -183,14 +182,14 @@ namespace FinderChannel
         public List<FindResult> FindInWindow(IntPtr windowHandle, string? classNameRegex, string? automationId)
         {
             var propertyIds = new List<int>() {
-                30012, // class name
-                30020, // localized control type
-                30005, // name (ie. this is the title for a window or text for labels)
-                30011, // automation id
+                UIA_PropertyIds.UIA_ClassNamePropertyId,
+                UIA_PropertyIds.UIA_NativeWindowHandlePropertyId,
+                UIA_PropertyIds.UIA_NamePropertyId, // the title for a window or text for labels
+                UIA_PropertyIds.UIA_AutomationIdPropertyId,
              };
             var cacheRequest = CreateCacheRequest(propertyIds);
-            var auto = AutoElementFromHandle(windowHandle);
-            if (auto == null)
+            var element = AutoElementFromHandle(windowHandle);
+            if (element == null)
             {
                 throw new AutomationElementCreationException(windowHandle);
             }
@@ -198,9 +197,9 @@ namespace FinderChannel
             var condition = automationId == null
                 ? AutomationGlobals.Auto.CreateTrueCondition()
                 : AutomationGlobals.Auto.CreatePropertyCondition(
-                    30011, automationId); // automation id
+                    UIA_PropertyIds.UIA_AutomationIdPropertyId, automationId);
 
-            return auto.FindAllBuildCache(TreeScope.TreeScope_Descendants, condition, cacheRequest)
+            return element.FindAllBuildCache(TreeScope.TreeScope_Descendants, condition, cacheRequest)
                 .AsIterable()
                 .ToList()
                 .Where(window => MatchesRegex(window.CachedClassName, classNameRegex))
@@ -368,7 +367,7 @@ namespace FinderChannel
                 if (key == "ControlType")
                 {
                     uiaConditions.Add(AutomationGlobals.Auto.CreatePropertyCondition(
-                        30003, GetControlTypeId(value))); // control type
+                        UIA_PropertyIds.UIA_ControlTypePropertyId, GetControlTypeId(value)));
                 } else
                 {
                     throw new Exception("Unknown condition " + key);
