@@ -97,8 +97,6 @@ public static class Inferer
             // falls at a negative y.
             float x1 = prediction.Rectangle.Left - 3;
             float y1 = prediction.Rectangle.Top - 23;
-            float textY = y1;
-            float textX = x1;
 
             // Mutate runs once per prediction, each time drawing the outline and label together
             // onto the same image.
@@ -114,7 +112,7 @@ public static class Inferer
                     $"{prediction.Label.Name} ({score})",
                     font,
                     prediction.Label.Color,
-                    new PointF(textX, textY)
+                    new PointF(x1, y1)
                 )
             );
         }   

@@ -16,11 +16,8 @@ static class Uploader
     {
         using var httpClient = new HttpClient();
 
-        // Create a memory stream from the byte array
-        using var stream = new MemoryStream(data);
-
-        // Create content from the stream
-        using var content = new ByteArrayContent(stream.ToArray());
+        // Create content from the byte array
+        using var content = new ByteArrayContent(data);
         // The body is sent as untyped binary even though the bytes are PNG.
         content.Headers.ContentType = new MediaTypeHeaderValue("application/octet-stream");
 

@@ -25,13 +25,10 @@ namespace NextGenOperations
             diagnosisData.CreatedBy = int.Parse(userId);
             diagnosisData.Description = description;
 
-            var problems
-                // IDG Call
-                = drugInteractionManager.Call<IEnumerable<object>>(_DrugInteractionManager_PerformContraindicationsCheckForNewDiagnosis,
+            // IDG Call
+            return drugInteractionManager.Call<IEnumerable<object>>(_DrugInteractionManager_PerformContraindicationsCheckForNewDiagnosis,
                     (object)diagnosisData, false
                 );
-
-            return problems;
         }
 
         // This is the popup including medication conflicts or contraindications

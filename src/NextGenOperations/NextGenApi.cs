@@ -88,8 +88,7 @@ namespace NextGenOperations
         public static IDisposable CreateDatabaseClient()
         {
             var dbConnectionInfo = Util.New(_DBConnectionInfo);
-            var databaseClient = Util.Call<IDisposable>(dbConnectionInfo, _DBConnectionInfo_CreateInstance);
-            return databaseClient;
+            return Util.Call<IDisposable>(dbConnectionInfo, _DBConnectionInfo_CreateInstance);
         }
         public static string RetrieveDbConnectionString()
         {
@@ -111,12 +110,11 @@ namespace NextGenOperations
         /// </summary>
         public static IDisposable NewSmartDataReader(object databaseClient, string sqlStatement, params object[] smartParams)
         {
-            var retval = Util.New<IDisposable>(_SmartDataReader,
+            return Util.New<IDisposable>(_SmartDataReader,
                 sqlStatement,
                 databaseClient,
                 new ArrayList(smartParams).ToArray(_SmartParam)
             );
-            return retval;
         }
         /// <summary>
         /// Opens a fresh database client for each statement and disposes it afterwards, so separate
@@ -126,11 +124,10 @@ namespace NextGenOperations
         {
             using (var databaseClient = CreateDatabaseClient())
             {
-                var retval = Util.Call<int>(databaseClient, _IDatabaseClient_ExecuteNonQuery,
+                return Util.Call<int>(databaseClient, _IDatabaseClient_ExecuteNonQuery,
                     statement,
                     new ArrayList(smartParams).ToArray(_SmartParam)
                 );
-                return retval;
             }
         }
         /// <summary>
@@ -141,11 +138,10 @@ namespace NextGenOperations
         {
             using (var databaseClient = CreateDatabaseClient())
             {
-                var retval = Util.Call<decimal>(databaseClient, _IDatabaseClient_ExecuteScalar,
+                return Util.Call<decimal>(databaseClient, _IDatabaseClient_ExecuteScalar,
                     statement,
                     new ArrayList(smartParams).ToArray(_SmartParam)
                 );
-                return retval;
             }
         }
 
@@ -205,8 +201,7 @@ namespace NextGenOperations
         {
             var medsEnvironment = CreateMedsEnvironment(enterpriseId, practiceId, personId, userId, providerId);
             
-            var drugInteractionManager = Util.New(_DrugInteractionManager, medsEnvironment);
-            return drugInteractionManager;
+            return Util.New(_DrugInteractionManager, medsEnvironment);
         }
         #endregion
 

@@ -281,7 +281,7 @@ namespace NextGenOperations
 					Util.New(NextGenApi._SmartParam, new object[] { "design", 0 })
 				}))
 				{
-					dynamic specialtyData = ((IEnumerable<dynamic>)reader)
+					return ((IEnumerable<dynamic>)reader)
 						.Where((r) => (string)r["description"].ToString() == description)
 						.Select((r) => new
 						{
@@ -291,7 +291,6 @@ namespace NextGenOperations
 							specialty_code = (string)r["specialty_code"].ToString()
 						})
 						.Single();
-					return specialtyData;
 				}
 			}
 		}
@@ -316,7 +315,7 @@ namespace NextGenOperations
 					Util.New(NextGenApi._SmartParam, new object[] { "provider_id_", providerId })
 				}))
 				{
-					dynamic providerData = ((IEnumerable<dynamic>)reader)
+					return ((IEnumerable<dynamic>)reader)
 						.Select((r) => new
 						{
 							last_name = (string)r["last_name"].ToString(),
@@ -332,7 +331,6 @@ namespace NextGenOperations
 							provider_id = (string)r["provider_id"].ToString()
 						})
 						.Single();
-					return providerData;
 				}
 			}
 		}

@@ -100,7 +100,7 @@ public class SumoLogger : Logger
     {
         var apiUrlOrigin = GetApiUrlOrigin();
         // Only Error goes to error.log. Warning, Info and Debug all go to other.log.
-        var logFile = (int)level == (int)LogLevel.Error ? "error.log" : "other.log";
+        var logFile = level == LogLevel.Error ? "error.log" : "other.log";
 
         return $"{apiUrlOrigin}/{logFile}";
     }

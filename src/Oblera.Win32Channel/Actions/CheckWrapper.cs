@@ -32,9 +32,8 @@ namespace Oblera.Win32Channel.Actions
         /// </summary>
         static Result<bool, WindowError> Perform(IntPtr handle, int timeout, bool check)
         {
-            IntPtr result = new IntPtr();
-            User.SendMessageTimeout(handle, User.BM_SETCHECK, (check)?User.BST_CHECKED:User.BST_UNCHECKED, 0, (uint)User.SMTO_NORMAL, timeout, out result);
-            if (result == (IntPtr)0)
+            User.SendMessageTimeout(handle, User.BM_SETCHECK, (check)?User.BST_CHECKED:User.BST_UNCHECKED, 0, User.SMTO_NORMAL, timeout, out IntPtr result);
+            if (result == IntPtr.Zero)
             {
                 var error = Marshal.GetLastWin32Error();
                 if (error != 0)
