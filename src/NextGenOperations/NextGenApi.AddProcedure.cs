@@ -106,12 +106,12 @@ namespace NextGenOperations
 
 			Request.PatProc = Procedure;
 						
-			dynamic myReturn = Request.ProcessEPMEMRProcedure();
+			dynamic returnCode = Request.ProcessEPMEMRProcedure();
 
 			// The result is compared by its text, so any other return code fails.
-			if (myReturn.ToString() != "mmReturnCodeSuccess")
+			if (returnCode.ToString() != "mmReturnCodeSuccess")
 			{
-				throw new Exception(string.Format("Error processing procedure: {0} {1}", myReturn, (string)Request.ErrorMessage));
+				throw new Exception(string.Format("Error processing procedure: {0} {1}", returnCode, (string)Request.ErrorMessage));
 			}
 
 		}

@@ -12,7 +12,7 @@ public class DebugLogger : Logger
     {
         if (Debugger.IsAttached)
         {
-            ConsoleLogAsync(level, message, data);
+            ConsoleLog(level, message, data);
         }
         else
         {
@@ -21,7 +21,7 @@ public class DebugLogger : Logger
         }
     }
 
-    private void ConsoleLogAsync(LogLevel level, string message, dynamic data = null)
+    private void ConsoleLog(LogLevel level, string message, dynamic data = null)
     {
         // Holding the lock keeps the header line and its JSON together when several threads log at
         // once.

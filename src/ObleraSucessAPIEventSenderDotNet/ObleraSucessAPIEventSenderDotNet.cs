@@ -34,11 +34,11 @@ namespace ObleraSucessAPIEventSenderDotNet
         /// <summary>
         /// One instance for the process: a second live EventSource with the same Guid sends nothing.
         /// </summary>
-        private static readonly ObleraEventSource el = new ObleraEventSource();
+        private static readonly ObleraEventSource eventSource = new ObleraEventSource();
 
         public static void SendObleraEvent(string component, string message, string context)
         {
-            el.Oblera_Event(component, message, context);
+            eventSource.Oblera_Event(component, message, context);
         }
     }
 }

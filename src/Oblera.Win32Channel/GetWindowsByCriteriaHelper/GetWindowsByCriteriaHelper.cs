@@ -323,26 +323,26 @@ namespace Oblera.Win32Channel.GetWindowsByCriteriaHelper
             }
             if (urlRex != null)
             {
-                Result<string, Exception> windowTextres = FinderChannel.AutomationFinder.GetUrlByHandle(wnd);
-                if (windowTextres.isErr())
+                Result<string, Exception> urlRes = FinderChannel.AutomationFinder.GetUrlByHandle(wnd);
+                if (urlRes.isErr())
                 {
-                    return Result<bool, Exception>.Err(windowTextres.err());
+                    return Result<bool, Exception>.Err(urlRes.err());
                 }
-                var windowText = windowTextres.unwrap();
-                if (urlRex.Matches(windowText).Count == 0)
+                var url = urlRes.unwrap();
+                if (urlRex.Matches(url).Count == 0)
                 {
                     return Result<bool, Exception>.Ok(false);
                 }
             }
             if (uiaTextRex != null)
             {
-                Result<string, Exception> windowTextres = FinderChannel.AutomationFinder.GetTextByHandle(wnd);
-                if (windowTextres.isErr())
+                Result<string, Exception> uiaTextRes = FinderChannel.AutomationFinder.GetTextByHandle(wnd);
+                if (uiaTextRes.isErr())
                 {
-                    return Result<bool, Exception>.Err(windowTextres.err());
+                    return Result<bool, Exception>.Err(uiaTextRes.err());
                 }
-                var windowText = windowTextres.unwrap();
-                if (uiaTextRex.Matches(windowText).Count == 0)
+                var uiaText = uiaTextRes.unwrap();
+                if (uiaTextRex.Matches(uiaText).Count == 0)
                 {
                     return Result<bool, Exception>.Ok(false);
                 }

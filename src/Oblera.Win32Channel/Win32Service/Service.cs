@@ -137,12 +137,12 @@ namespace Oblera.Win32Channel.Win32Service
         /// </summary>
         static void TextsAddEdit(IntPtr Handle, ref List<string> Texts)
         {
-            Result<int, Exception> LineCountPtr = Service.LineCount(Handle);
-            if(LineCountPtr.isErr())
+            Result<int, Exception> LineCountResult = Service.LineCount(Handle);
+            if(LineCountResult.isErr())
             {
-                throw LineCountPtr.err();
+                throw LineCountResult.err();
             }
-            int LineCount = LineCountPtr.unwrap();
+            int LineCount = LineCountResult.unwrap();
             // Retrieve each line from the buffer.
             for (int i = 0; i < LineCount; i++)
             {
@@ -241,16 +241,16 @@ namespace Oblera.Win32Channel.Win32Service
                 Texts.Add(WindowTitle.unwrap());
 
                 // If the window is a known control type, get the text according to that type.
-                string ClassNameV = className.unwrap();
-                if (ClassNameV.Contains("ComboBox"))
+                string ClassNameValue = className.unwrap();
+                if (ClassNameValue.Contains("ComboBox"))
                 {
                     TextsAddCombo(Handle,ref Texts);
                 }
-                else if (ClassNameV.Contains("ListBox"))
+                else if (ClassNameValue.Contains("ListBox"))
                 {
                     TextsAddList(Handle,ref Texts);
                 }
-                else if (ClassNameV.Contains("EditBox") || ClassNameV.Contains(".Edit.", StringComparison.OrdinalIgnoreCase) || ClassNameV.Equals("Edit", StringComparison.OrdinalIgnoreCase))
+                else if (ClassNameValue.Contains("EditBox") || ClassNameValue.Contains(".Edit.", StringComparison.OrdinalIgnoreCase) || ClassNameValue.Equals("Edit", StringComparison.OrdinalIgnoreCase))
                 {
                     TextsAddEdit(Handle,ref Texts);
                 }
@@ -702,13 +702,13 @@ namespace Oblera.Win32Channel.Win32Service
         public static Result<string, Exception> GetStyle(IntPtr handle)
         {
             // Kept as the full pointer-sized value's string, with no truncation to 32 bits.
-            string StyleS = User.GetWindowLongPtr(handle, User.GWL_STYLE).ToString();
+            string Style = User.GetWindowLongPtr(handle, User.GWL_STYLE).ToString();
             int LastError = System.Runtime.InteropServices.Marshal.GetLastWin32Error();
             if (LastError != 0)
             {
                 return Result<string, Exception>.Err(new Exception("GetStyle failed with error " + LastError.ToString()));
             }
-            return Result<string, Exception>.Ok(StyleS);
+            return Result<string, Exception>.Ok(Style);
         }
         public static Result<string, Exception> GetUserdata(IntPtr handle)
         {
@@ -734,13 +734,13 @@ namespace Oblera.Win32Channel.Win32Service
         }
         public static Result<bool, Exception> IsUnicode(IntPtr handle)
         {
-            long Temp = User.IsWindowUnicode(handle);
+            long Unicode = User.IsWindowUnicode(handle);
             int LastError = System.Runtime.InteropServices.Marshal.GetLastWin32Error();
             if (LastError != 0)
             {
                 return Result<bool, Exception>.Err(new Exception("IsUnicode failed with error " + LastError.ToString()));
             }
-            return Result<bool, Exception>.Ok(Temp != 0);
+            return Result<bool, Exception>.Ok(Unicode != 0);
         }
 
         /// <summary>
